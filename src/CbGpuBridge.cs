@@ -119,6 +119,31 @@ internal static class CbGpuBridge {
         return result;
     }
 
+    /// <summary>
+    /// Draws the commands into pixels on the device. False when the library cannot load or the
+    /// device refuses, which leaves the frame to the CPU rasteriser.
+    /// </summary>
+    internal static unsafe bool TryRenderCommands(CbGpuRenderCommand[] commands, int count, int width, int height, int background, IntPtr pixels, ulong budgetBytes) {
+        lock (BridgeLock) {
+            if (!EnsureLoaded()) return false;
+            fixed (CbGpuRenderCommand* native = commands)
+                return renderCommands((IntPtr)native, (uint)count, (uint)width, (uint)height, (uint)background, pixels, budgetBytes) == 0;
+        }
+    }
+
+    /// <summary>
+    /// Like TryRenderCommands, with the procedural operations generated on the device between the
+    /// explicit commands at their offsets.
+    /// </summary>
+    internal static unsafe bool TryRenderOperations(CbGpuRenderOperation[] operations, int operationCount, CbGpuRenderCommand[] commands, int commandCount, int width, int height, int background, IntPtr pixels, ulong budgetBytes) {
+        lock (BridgeLock) {
+            if (!EnsureLoaded()) return false;
+            fixed (CbGpuRenderOperation* nativeOperations = operations)
+            fixed (CbGpuRenderCommand* nativeCommands = commands)
+                return renderOperations((IntPtr)nativeOperations, (uint)operationCount, (IntPtr)nativeCommands, (uint)commandCount, (uint)width, (uint)height, (uint)background, pixels, budgetBytes) == 0;
+        }
+    }
+
     internal static bool TryTrimRenderContext() {
         bool success;
         lock (BridgeLock) {
