@@ -343,7 +343,7 @@ internal sealed class RalnoTorVmRuntime
             case CbValueKind.Null: return CbValue.Null;
             case CbValueKind.Integer: return new CbValue(kind, reader.ReadInt64());
             case CbValueKind.Float: return new CbValue(kind, reader.ReadDouble());
-            case CbValueKind.Boolean: return reader.ReadByte() != 0 ? True : False;
+            case CbValueKind.Boolean: return Flag(reader.ReadByte() != 0);
             case CbValueKind.String: return new CbValue(kind, ReadText(reader));
             case CbValueKind.Array:
                 uint count = reader.ReadUInt32();
@@ -466,13 +466,13 @@ internal sealed class RalnoTorVmRuntime
                 return Call(node.Text, args);
             case CbNodeKind.Unary:
                 CbValue operand = Eval(c[0], scope);
-                if (node.Text == "!") return Truthy(operand) ? False : True;
+                if (node.Text == "!") return Flag(!Truthy(operand));
                 if (node.Text == "-" && operand.Kind == CbValueKind.Integer) return Integer(-(long)operand.Data);
                 if (node.Text == "-" && operand.Kind == CbValueKind.Float) return Float(-(double)operand.Data);
                 throw new CbVmRuntimeException("Operator '" + node.Text + "' cannot be applied to " + operand.Kind + ".");
             case CbNodeKind.Binary:
-                if (node.Text == "&&") return Truthy(Eval(c[0], scope)) && Truthy(Eval(c[1], scope)) ? True : False;
-                if (node.Text == "||") return Truthy(Eval(c[0], scope)) || Truthy(Eval(c[1], scope)) ? True : False;
+                if (node.Text == "&&") return Flag(Truthy(Eval(c[0], scope)) && Truthy(Eval(c[1], scope)));
+                if (node.Text == "||") return Flag(Truthy(Eval(c[0], scope)) || Truthy(Eval(c[1], scope)));
                 return Binary(node.Text, Eval(c[0], scope), Eval(c[1], scope));
             case CbNodeKind.Assign:
                 CbValue value = Eval(c[1], scope);
@@ -499,19 +499,13 @@ internal sealed class RalnoTorVmRuntime
 
     private static CbValue Binary(string op, CbValue a, CbValue b)
     {
-        if (op == "==") return Equal(a, b) ? True : False;
-        if (op == "!=") return Equal(a, b) ? False : True;
+        if (op == "==") return Flag(Equal(a, b));
+        if (op == "!=") return Flag(!Equal(a, b));
         if (op == "+" && (a.Kind == CbValueKind.String || b.Kind == CbValueKind.String)) return Text(FormatValue(a) + FormatValue(b));
+        int? order = null;
         if (a.Kind == CbValueKind.String && b.Kind == CbValueKind.String)
         {
-            int order = String.CompareOrdinal((string)a.Data, (string)b.Data);
-            switch (op)
-            {
-                case "<": return order < 0 ? True : False;
-                case "<=": return order <= 0 ? True : False;
-                case ">": return order > 0 ? True : False;
-                case ">=": return order >= 0 ? True : False;
-            }
+            order = String.CompareOrdinal((string)a.Data, (string)b.Data);
         }
         else if (a.Kind == CbValueKind.Integer && b.Kind == CbValueKind.Integer)
         {
@@ -524,11 +518,8 @@ internal sealed class RalnoTorVmRuntime
                 case "*": return Integer(x * y);
                 case "/": return Integer(x / y);
                 case "%": return Integer(x % y);
-                case "<": return x < y ? True : False;
-                case "<=": return x <= y ? True : False;
-                case ">": return x > y ? True : False;
-                case ">=": return x >= y ? True : False;
             }
+            order = x.CompareTo(y);
         }
         else if (IsNumber(a) && IsNumber(b))
         {
@@ -540,11 +531,15 @@ internal sealed class RalnoTorVmRuntime
                 case "*": return Float(x * y);
                 case "/": return Float(x / y);
                 case "%": return Float(x % y);
-                case "<": return x < y ? True : False;
-                case "<=": return x <= y ? True : False;
-                case ">": return x > y ? True : False;
-                case ">=": return x >= y ? True : False;
             }
+            order = x.CompareTo(y);
+        }
+        switch (order.HasValue ? op : "")
+        {
+            case "<": return Flag(order < 0);
+            case "<=": return Flag(order <= 0);
+            case ">": return Flag(order > 0);
+            case ">=": return Flag(order >= 0);
         }
         throw new CbVmRuntimeException("Operator '" + op + "' cannot be applied to " + a.Kind + " and " + b.Kind + ".");
     }
