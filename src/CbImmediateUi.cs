@@ -360,7 +360,7 @@ internal sealed class CbImmediateUi : IDisposable
 
     /// <summary>
     /// A key is added here on KeyDown only if it was not already held; HandleEvents empties the
-    /// set.
+    /// set before it pumps messages, so a press stays readable until the next HandleEvents.
     /// </summary>
     private readonly HashSet<Keys> keysPressed = new HashSet<Keys>();
 
@@ -902,6 +902,7 @@ internal sealed class CbImmediateUi : IDisposable
         RequireWindow("handle_events");
         // Flushing must come before Clear, because Clear discards any commands still queued.
         FlushRenderCommands();
+        keysPressed.Clear();
 
         if (nativeWindow != IntPtr.Zero)
         {
@@ -929,7 +930,6 @@ internal sealed class CbImmediateUi : IDisposable
 
         // Every new frame starts by marking last frame's pixels for clearing.
         Clear();
-        keysPressed.Clear();
 
         if (dryRun)
         {

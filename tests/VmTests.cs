@@ -3,6 +3,7 @@
  * process through RalnoTorVmRuntime.Execute as Program calls it.
  */
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -149,6 +150,29 @@ public class VmTests
         using (Bitmap frame = new Bitmap(result.NativeUiFramePath))
         {
             Assert.Contains(Enumerable.Range(0, 160 * 120), p => frame.GetPixel(p % 160, p / 160).ToArgb() == Color.White.ToArgb());
+        }
+    }
+
+    [Fact]
+    public void KeyPressedLastsUntilTheNextHandleEvents()
+    {
+        // xdotool focuses the shown window and taps Space; state 1 marks the frame that saw it.
+        using (Process tap = Process.Start("xdotool", "search --sync --onlyvisible --name ^Keys$ windowfocus --sync key space"))
+        {
+            byte[] state = Variable("state");
+            CbVmRunResult result = RalnoTorVmRuntime.Execute(Vm(CbVmProfileFlags.None,
+                Do("init_window", Integer(160), Integer(120), String("Keys")),
+                Let("state", Integer(0)), Let("after", Integer(0)), Let("frames", Integer(0)),
+                Node(CbNodeKind.While, "", Binary("&&", Binary("<", state, Integer(2)), Binary("<", Variable("frames"), Integer(2000))), Block(
+                    Do("handle_events"),
+                    Node(CbNodeKind.If, "", Binary("==", state, Integer(1)),
+                        Block(Assign(Variable("after"), Call("is_key_pressed", String("Space"))), Assign(state, Integer(2))),
+                        If(Call("is_key_pressed", String("Space")), Assign(state, Integer(1)))),
+                    Do("swap_buffers"),
+                    Assign(Variable("frames"), Binary("+", Variable("frames"), Integer(1))))),
+                Save(Node(CbNodeKind.Array, "", state, Variable("after")))), new StringReader(""), new StringWriter(), false);
+            tap.WaitForExit();
+            Assert.Equal("[2, false]", RalnoTorVmRuntime.FormatValue(result.SavedValue));
         }
     }
 }
