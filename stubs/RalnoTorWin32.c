@@ -41,7 +41,7 @@ int GdipSetInterpolationMode(void *graphics, int mode);
 int GdipDrawImageRectRectI(void *graphics, void *image, int x, int y, int width, int height,
     int sx, int sy, int swidth, int sheight, int unit, void *attributes, void *callback, void *data);
 void *XOpenDisplay(const char *name);
-int XFlush(void *display);
+int XSync(void *display, int discard);
 int XGetGeometry(void *display, unsigned long drawable, unsigned long *root, int *x, int *y,
     unsigned int *width, unsigned int *height, unsigned int *border, unsigned int *depth);
 
@@ -85,7 +85,9 @@ static Bitmap *find_bitmap(void *image)
     return NULL;
 }
 
-/* A memory DC draws on its bitmap; a window DC on a graphics made for the call and freed by end. */
+/* A memory DC draws on its bitmap; a window DC on a graphics made for the call and freed by end,
+   which waits until the X server has drawn it, so a window that the program closes next is not
+   drawn on after it is gone. */
 static void *begin(Dc *dc)
 {
     void *graphics = NULL;
@@ -99,7 +101,7 @@ static void end(Dc *dc, void *graphics)
 {
     if (!graphics || dc->bitmap) return;
     GdipDeleteGraphics(graphics);
-    XFlush(display());
+    XSync(display(), 0);
 }
 
 static char *utf8(const uint16_t *wide, char *out, size_t capacity)

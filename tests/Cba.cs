@@ -9,6 +9,9 @@ using System.Linq;
 using System.Numerics;
 using System.Text;
 
+// The window tests share one X display and, in process, one WinForms loop, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 internal static class Cba
 {
     internal static readonly string Folder = Path.GetDirectoryName(typeof(Cba).Assembly.Location);
