@@ -156,8 +156,9 @@ public class VmTests
     [Fact]
     public void KeyPressedLastsUntilTheNextHandleEvents()
     {
-        // xdotool focuses the shown window and taps Space; state 1 marks the frame that saw it.
-        using (Process tap = Process.Start("xdotool", "search --sync --onlyvisible --name ^Keys$ windowfocus --sync key space"))
+        // xdotool focuses the shown window and taps Space, trying again when a window it looks at
+        // closes under it; state 1 marks the frame that saw the tap.
+        using (Process tap = Process.Start("timeout", "60 sh -c \"until xdotool search --sync --onlyvisible --name '^Keys$' windowfocus --sync key space; do sleep 0.1; done\""))
         {
             byte[] state = Variable("state");
             CbVmRunResult result = RalnoTorVmRuntime.Execute(Vm(CbVmProfileFlags.None,
