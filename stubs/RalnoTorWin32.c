@@ -41,6 +41,7 @@ int GdipSetInterpolationMode(void *graphics, int mode);
 int GdipDrawImageRectRectI(void *graphics, void *image, int x, int y, int width, int height,
     int sx, int sy, int swidth, int sheight, int unit, void *attributes, void *callback, void *data);
 void *XOpenDisplay(const char *name);
+int XFlush(void *display);
 int XSync(void *display, int discard);
 int XGetGeometry(void *display, unsigned long drawable, unsigned long *root, int *x, int *y,
     unsigned int *width, unsigned int *height, unsigned int *border, unsigned int *depth);
@@ -85,9 +86,7 @@ static Bitmap *find_bitmap(void *image)
     return NULL;
 }
 
-/* A memory DC draws on its bitmap; a window DC on a graphics made for the call and freed by end,
-   which waits until the X server has drawn it, so a window that the program closes next is not
-   drawn on after it is gone. */
+/* A memory DC draws on its bitmap; a window DC on a graphics made for the call and freed by end. */
 static void *begin(Dc *dc)
 {
     void *graphics = NULL;
@@ -101,7 +100,7 @@ static void end(Dc *dc, void *graphics)
 {
     if (!graphics || dc->bitmap) return;
     GdipDeleteGraphics(graphics);
-    XSync(display(), 0);
+    XFlush(display());
 }
 
 static char *utf8(const uint16_t *wide, char *out, size_t capacity)
@@ -158,8 +157,11 @@ void *GetDC(unsigned long window)
     return dc;
 }
 
+/* The program releases a window's DC before it closes the window, so this waits until the X server
+   has drawn all that was sent for it: a closed window is then never drawn on. */
 int ReleaseDC(unsigned long window, Dc *dc)
 {
+    if (dc->window && x_display) XSync(x_display, 0);
     free(dc);
     return 1;
 }
