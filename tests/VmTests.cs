@@ -160,15 +160,15 @@ public class VmTests
         // closes under it; state 1 marks the frame that saw the tap.
         using (Process tap = Process.Start("timeout", "60 sh -c \"until xdotool search --sync --onlyvisible --name '^Keys$' windowfocus --sync key space; do sleep 0.1; done\""))
         {
-            byte[] state = Variable("state");
+            byte[] state = Variable("state"), pressed = Call("is_key_pressed", String("Space"));
             CbVmRunResult result = RalnoTorVmRuntime.Execute(Vm(CbVmProfileFlags.None,
                 Do("init_window", Integer(160), Integer(120), String("Keys")),
                 Let("state", Integer(0)), Let("after", Integer(0)), Let("frames", Integer(0)),
                 Node(CbNodeKind.While, "", Binary("&&", Binary("<", state, Integer(2)), Binary("<", Variable("frames"), Integer(2000))), Block(
                     Do("handle_events"),
                     Node(CbNodeKind.If, "", Binary("==", state, Integer(1)),
-                        Block(Assign(Variable("after"), Call("is_key_pressed", String("Space"))), Assign(state, Integer(2))),
-                        If(Call("is_key_pressed", String("Space")), Assign(state, Integer(1)))),
+                        Block(Assign(Variable("after"), pressed), Assign(state, Integer(2))),
+                        If(pressed, Assign(state, Integer(1)))),
                     Do("swap_buffers"),
                     Assign(Variable("frames"), Binary("+", Variable("frames"), Integer(1))))),
                 Save(Node(CbNodeKind.Array, "", state, Variable("after")))), new StringReader(""), new StringWriter(), false);
