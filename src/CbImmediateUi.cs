@@ -1901,7 +1901,8 @@ internal sealed class CbImmediateUi : IDisposable
 
     /// <summary>
     /// Left and top edges are inclusive, right and bottom exclusive. The native path refreshes the
-    /// cached position from the bridge; the WinForms path compares the unmapped client coordinates.
+    /// cached position from the bridge; the WinForms path maps the client coordinates into surface
+    /// pixels, as MouseX and MouseY do.
     /// </summary>
     internal bool IsMouseOver(int x, int y, int width, int height)
     {
@@ -1911,7 +1912,9 @@ internal sealed class CbImmediateUi : IDisposable
             mouseX = CbRasterBridge.TryMouseX(mouseX);
             mouseY = CbRasterBridge.TryMouseY(mouseY);
         }
-        return mouseX >= x && mouseY >= y && mouseX < x + width && mouseY < y + height;
+        int surfaceX = nativeWindow != IntPtr.Zero ? mouseX : MapMouseX(mouseX);
+        int surfaceY = nativeWindow != IntPtr.Zero ? mouseY : MapMouseY(mouseY);
+        return surfaceX >= x && surfaceY >= y && surfaceX < x + width && surfaceY < y + height;
     }
 
     internal bool IsMouseClicked()
@@ -2137,8 +2140,9 @@ internal sealed class CbImmediateUi : IDisposable
             if (windowDc != IntPtr.Zero)
             {
                 // The DC is released while the form's handle is still valid, before Dispose
-                // destroys the window.
-                ReleaseDC(form.Handle, windowDc);
+                // destroys the window. A form the user closed is already disposed and has no handle
+                // to read; ReleaseDC needs only the DC then.
+                ReleaseDC(form.IsDisposed ? IntPtr.Zero : form.Handle, windowDc);
                 windowDc = IntPtr.Zero;
             }
             if (!form.IsDisposed)

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 using static Cba;
 
@@ -150,6 +151,20 @@ public class VmTests
         using (Bitmap frame = new Bitmap(result.NativeUiFramePath))
         {
             Assert.Contains(Enumerable.Range(0, 160 * 120), p => frame.GetPixel(p % 160, p / 160).ToArgb() == Color.White.ToArgb());
+        }
+    }
+
+    [Fact]
+    public void ClosingTheWindowEndsTheLoopAndTheRun()
+    {
+        // The timer closes the shown form as its close button would, which also disposes it.
+        using (var closer = new Timer { Interval = 100 })
+        {
+            closer.Tick += delegate { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Close(); };
+            closer.Start();
+            CbVmRunResult result = RalnoTorVmRuntime.Execute(Vm(CbVmProfileFlags.None,
+                WindowProgram().Concat(new[] { Save(Call("should_close")) }).ToArray()), new StringReader(""), new StringWriter(), false);
+            Assert.Equal("true", RalnoTorVmRuntime.FormatValue(result.SavedValue));
         }
     }
 
