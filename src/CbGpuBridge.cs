@@ -115,7 +115,7 @@ internal static class CbGpuBridge {
             throw new CbVmRuntimeException("RalnoTor GPU backend could not read tagged index '" + indexPath + "'.");
         ThrowGpuStatus(status, "rank tagged records");
         List<int> result = new List<int>((int)returned);
-        for (int i = 0; i < (long)returned; i++) result.Add((int)indexes[i]);
+        for (int i = 0; i < returned; i++) result.Add((int)indexes[i]);
         return result;
     }
 

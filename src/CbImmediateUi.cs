@@ -2639,7 +2639,7 @@ internal sealed class CbImmediateUi : IDisposable
 
         surfaceIsBackground = false;
         int color = rgb & 0xffffff;
-        int* pixels = (int*)((IntPtr)surfaceBits).ToPointer();
+        int* pixels = (int*)surfaceBits.ToPointer();
         for (int row = top; row < bottom; row++)
         {
             int* cursor = pixels + row * surfaceWidth + left;
@@ -2667,7 +2667,7 @@ internal sealed class CbImmediateUi : IDisposable
         }
 
         int color = rgb & 0xffffff;
-        int* pixels = (int*)((IntPtr)surfaceBits).ToPointer();
+        int* pixels = (int*)surfaceBits.ToPointer();
         int count = surfaceWidth * surfaceHeight;
         int i = 0;
         // The loop writes eight pixels per step and the tail loop finishes the rest: 10 pixels

@@ -67,7 +67,7 @@ internal static class CbNativeIndexBridge {
         // Only the first returned slots are copied and the scores buffer is dropped, so the result
         // keeps the order the native side wrote; returned 2 with indexes {7, 3, 0, 0} yields [7,
         // 3].
-        for (int i = 0; i < (long)returned; i++) result.Add((int)indexes[i]);
+        for (int i = 0; i < returned; i++) result.Add((int)indexes[i]);
         return result;
     }
 

@@ -293,7 +293,7 @@ internal static class Program
         Console.WriteLine();
         Console.WriteLine("File: " + path);
         Console.WriteLine("Bytes: " + bytes.LongLength.ToString(CultureInfo.InvariantCulture));
-        Console.WriteLine("Root tag: 0x" + ((byte)TagU256).ToString("X2", CultureInfo.InvariantCulture));
+        Console.WriteLine("Root tag: 0x" + TagU256.ToString("X2", CultureInfo.InvariantCulture));
         Console.WriteLine();
         Console.WriteLine("App result u256");
         Console.WriteLine("Decimal: " + value.ToString(CultureInfo.InvariantCulture));
