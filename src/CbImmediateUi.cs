@@ -1843,14 +1843,14 @@ internal sealed class CbImmediateUi : IDisposable
     /// </summary>
     private void DrawStar(int star, int frame, int rgb)
     {
-        CbGpuRenderCommand s = StarCommand(star, frame, rgb);
-        FillPixels(s.X1, s.Y1, s.X2, s.Y2, rgb);
+        CbGpuRenderCommand command = StarCommand(star, frame, rgb);
+        FillPixels(command.X1, command.Y1, command.X2, command.Y2, rgb);
     }
 
     private void DrawSwarmBody(int body, int frame, int rgb, int spanX, int spanY)
     {
-        CbGpuRenderCommand s = SwarmCommand(body, frame, rgb, spanX, spanY);
-        FillPixels(s.X1, s.Y1, s.X2, s.Y2, rgb);
+        CbGpuRenderCommand command = SwarmCommand(body, frame, rgb, spanX, spanY);
+        FillPixels(command.X1, command.Y1, command.X2, command.Y2, rgb);
     }
 
     /// <summary>
@@ -1874,11 +1874,11 @@ internal sealed class CbImmediateUi : IDisposable
     /// </summary>
     private static CbGpuRenderCommand SwarmCommand(int body, int frame, int rgb, int spanX, int spanY)
     {
-        int period = spanX * 2;
+        int cycleX = spanX * 2;
         int cycleY = spanY * 2;
-        int rawX = (body * 97 + frame * (body % 7 + 2)) % period;
+        int rawX = (body * 97 + frame * (body % 7 + 2)) % cycleX;
         int rawY = (body * 53 + frame * (body % 5 + 3)) % cycleY;
-        int x = rawX <= spanX ? rawX : period - rawX;
+        int x = rawX <= spanX ? rawX : cycleX - rawX;
         int y = rawY <= spanY ? rawY : cycleY - rawY;
         return RenderCommand(1, x, y, 5, 5, rgb, 0);
     }
@@ -2829,9 +2829,9 @@ internal sealed class CbImmediateUi : IDisposable
             return gpuRendererAvailable;
         }
 
-        ulong adapterMask;
-        string detail;
-        gpuRendererAvailable = CbGpuBridge.TryProbe(out adapterMask, out detail);
+        ulong dedicatedVideoMemory;
+        string adapterName;
+        gpuRendererAvailable = CbGpuBridge.TryProbe(out dedicatedVideoMemory, out adapterName);
         gpuProbeComplete = true;
         if (!gpuRendererAvailable)
         {
@@ -3133,11 +3133,11 @@ internal sealed class CbImmediateUi : IDisposable
             {
                 double theta = i * 2.399963229728653 + angle;
                 double radius = 20 + (i % 150);
-                int xq = surfaceWidth / 2 + (int)(Math.Cos(theta) * radius);
-                int yq = surfaceHeight / 2 + (int)(Math.Sin(theta) * radius);
-                int s = 3 + (i % 5);
-                renderCommands.Add(RenderCommand(1, xq, yq,
-                    s, s, (int)(i % 2 == 0 ? operation.ColorA : operation.ColorB), 0));
+                int x = surfaceWidth / 2 + (int)(Math.Cos(theta) * radius);
+                int y = surfaceHeight / 2 + (int)(Math.Sin(theta) * radius);
+                int size = 3 + (i % 5);
+                renderCommands.Add(RenderCommand(1, x, y,
+                    size, size, (int)(i % 2 == 0 ? operation.ColorA : operation.ColorB), 0));
             }
             return;
         }
